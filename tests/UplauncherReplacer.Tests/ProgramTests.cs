@@ -68,6 +68,7 @@ namespace UplauncherReplacer.Tests
         {
             foreach (Process proc in started) try { proc.Kill(); } catch { }
             foreach (int pid in Launched()) try { Process.GetProcessById(pid).Kill(); } catch { }
+            Directory.Delete(dir, true);
         }
 
         [Fact]
