@@ -29,10 +29,13 @@ namespace UplauncherReplacer.Tests
             return path;
         }
 
+        // Returns once the stand-in has written its process id to launched.txt.
         Process StartStandIn(string name)
         {
+            int launched = Launched().Length;
             Process proc = Process.Start(new ProcessStartInfo(Path.Combine(dir, name)) { WorkingDirectory = dir });
             started.Add(proc);
+            while (Launched().Length == launched) System.Threading.Thread.Sleep(50);
             return proc;
         }
 
@@ -75,13 +78,12 @@ namespace UplauncherReplacer.Tests
         public void ReplacesTheLauncherWithTheUpdateAndStartsIt()
         {
             Directory.CreateDirectory(Path.Combine(dir, "majs"));
-            string update = BuildStandIn(@"majs/UpLauncher.exe");
+            string update = BuildStandIn("majs/UpLauncher.exe");
             File.AppendAllText(update, "update");
             byte[] updateBytes = File.ReadAllBytes(update);
             File.Copy(BuildStandIn("UpLauncher.exe"), Path.Combine(dir, "uplauncherv2.exe"));
             File.WriteAllText(Path.Combine(dir, "checksum.zennevio"), "sum");
             Process[] old = { StartStandIn("UpLauncher.exe"), StartStandIn("uplauncherv2.exe") };
-            while (Launched().Length < 2) System.Threading.Thread.Sleep(50);
 
             Run();
 
@@ -102,7 +104,6 @@ namespace UplauncherReplacer.Tests
             BuildStandIn("UpLauncher.exe");
             File.WriteAllText(Path.Combine(dir, "checksum.zennevio"), "sum");
             Process old = StartStandIn("UpLauncher.exe");
-            while (Launched().Length < 1) System.Threading.Thread.Sleep(50);
 
             Run("-RESTART");
 
