@@ -153,13 +153,18 @@ namespace UplauncherReplacer
                     // Si toujours rien trouvé, créer un nouveau raccourci
                     string fileToUpdate = shortcutPath ?? Path.Combine(dir, "Zennevio WoW.lnk");
 
-                    dynamic newShortcut = shell.CreateShortcut(fileToUpdate);
-                    newShortcut.TargetPath = exePath;
-                    newShortcut.WorkingDirectory = workDir;
-                    newShortcut.Description = "Launcher Zennevio WoW";
-                    // ",0" selects the first icon resource embedded in the exe.
-                    newShortcut.IconLocation = exePath + ",0";
-                    newShortcut.Save();
+                    try
+                    {
+                        dynamic newShortcut = shell.CreateShortcut(fileToUpdate);
+                        newShortcut.TargetPath = exePath;
+                        newShortcut.WorkingDirectory = workDir;
+                        newShortcut.Description = "Launcher Zennevio WoW";
+                        // ",0" selects the first icon resource embedded in the exe.
+                        newShortcut.IconLocation = exePath + ",0";
+                        // A folder that denies the save is skipped; the other steps still run.
+                        newShortcut.Save();
+                    }
+                    catch { }
                 }
 
                 // Mise à jour de l'icône dans le registre (ajout/suppression de programmes)
