@@ -15,8 +15,8 @@ namespace UplauncherReplacer
             bool restartMode = args.Any(arg => arg.Equals("-restart", StringComparison.OrdinalIgnoreCase));
             // All paths are relative to the current working directory, not to this program's
             // location, so it must be started from the launcher folder.
-            string pathOld = @".\majs\UpLauncher.exe";
-            string pathNew = @".\UpLauncher.exe";
+            string pathUpdate = @".\majs\UpLauncher.exe";
+            string pathLauncher = @".\UpLauncher.exe";
             string pathMajs = @".\majs";
             string checksum = @".\checksum.zennevio";
 
@@ -50,8 +50,8 @@ namespace UplauncherReplacer
                 {
                     // Overwrites the running copy's file. This fails if a launcher process still
                     // holds it.
-                    File.Copy(pathOld, pathNew, true);
-                    File.Delete(pathOld);
+                    File.Copy(pathUpdate, pathLauncher, true);
+                    File.Delete(pathUpdate);
                     // Directory.Delete without recursion removes only an empty folder, so the new
                     // copy must be deleted first.
                     if (Directory.Exists(pathMajs)) Directory.Delete(pathMajs);
@@ -69,14 +69,14 @@ namespace UplauncherReplacer
 
                 // Shortcuts need an absolute target, and the relative path would only be valid
                 // from this folder.
-                UpdateShortcuts(Path.GetFullPath(pathNew));
+                UpdateShortcuts(Path.GetFullPath(pathLauncher));
 
-                Process.Start(pathNew);
+                Process.Start(pathLauncher);
             }
 
             if (restartMode)
             {
-                RestartUpLauncher(pathNew);
+                RestartUpLauncher(pathLauncher);
             }
         }
 
